@@ -72,7 +72,7 @@ public static class AutoUpdater
             IsChecking = true;
             Status = "Checking for updates...";
 
-            const string manifestUrl = "https://mod-service.example/api/version";
+            var manifestUrl = $"{BackendConfig.ApiBase}/version";
             var response = await _http.GetStringAsync(manifestUrl);
             using var doc = JsonDocument.Parse(response);
             RemoteVersion = doc.RootElement.GetProperty("version").GetString() ?? "0.0.0";
@@ -119,7 +119,7 @@ public static class AutoUpdater
             var manifestOld = manifestPath + ".old";
 
             // Download the new DLL from the server.
-            byte[] dllBytes = await _http.GetByteArrayAsync("https://mod-service.example/api/update/dll");
+            byte[] dllBytes = await _http.GetByteArrayAsync($"{BackendConfig.ApiBase}/update/dll");
 
             // Rename current DLL to .old so Windows lets us write to the original path.
             try
@@ -139,7 +139,7 @@ public static class AutoUpdater
             // Download new manifest from server.
             try
             {
-                var manifestBytes = await _http.GetByteArrayAsync("https://mod-service.example/api/update/manifest");
+                var manifestBytes = await _http.GetByteArrayAsync($"{BackendConfig.ApiBase}/update/manifest");
                 try
                 {
                     if (File.Exists(manifestOld)) File.Delete(manifestOld);

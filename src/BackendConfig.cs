@@ -2,10 +2,12 @@ namespace TraceCollector;
 
 public static class BackendConfig
 {
-    public const string PublicSiteBase = "https://stats-portal.example";
+    /// <summary>Site base, read from the LADDER_SITE_BASE environment variable when set.</summary>
+    public static readonly string PublicSiteBase =
+        Environment.GetEnvironmentVariable("LADDER_SITE_BASE") ?? "https://stats-portal.example";
 
     /// <summary>
     /// ApiBase derives from PublicSiteBase, so changing the site base moves both.
     /// </summary>
-    public const string ApiBase = PublicSiteBase + "/api";
+    public static readonly string ApiBase = PublicSiteBase + "/api";
 }

@@ -22,7 +22,7 @@ public static class LadderClient
     public static async Task<JsonElement> EnterQueue(string steamId)
     {
         var resp = await _http.PostAsync(
-            $"https://mod-service.example/api/ladder/queue",
+            $"{BackendConfig.ApiBase}/ladder/queue",
             new StringContent($"{{\"steam_id\":\"{steamId}\"}}", Encoding.UTF8, "application/json"));
         var body = await resp.Content.ReadAsStringAsync();
         return JsonSerializer.Deserialize<JsonElement>(body);
@@ -31,20 +31,20 @@ public static class LadderClient
     public static async Task<JsonElement> PollQueueStatus(string steamId)
     {
         var resp = await _http.GetStringAsync(
-            $"https://mod-service.example/api/ladder/queue/status?steam_id={steamId}");
+            $"{BackendConfig.ApiBase}/ladder/queue/status?steam_id={steamId}");
         return JsonSerializer.Deserialize<JsonElement>(resp);
     }
 
     public static async Task CancelQueue(string steamId)
     {
         var req = new HttpRequestMessage(HttpMethod.Delete,
-            $"https://mod-service.example/api/ladder/queue?steam_id={steamId}");
+            $"{BackendConfig.ApiBase}/ladder/queue?steam_id={steamId}");
         await _http.SendAsync(req);
     }
     public static async Task<JsonElement> CreateMatch(string steamId)
     {
         var resp = await _http.PostAsync(
-            $"https://mod-service.example/api/ladder/create",
+            $"{BackendConfig.ApiBase}/ladder/create",
             new StringContent($"{{\"steam_id\":\"{steamId}\"}}", Encoding.UTF8, "application/json"));
         var body = await resp.Content.ReadAsStringAsync();
         return JsonSerializer.Deserialize<JsonElement>(body);
@@ -53,7 +53,7 @@ public static class LadderClient
     public static async Task<JsonElement> JoinMatch(string code, string steamId)
     {
         var resp = await _http.PostAsync(
-            $"https://mod-service.example/api/ladder/join/{code}",
+            $"{BackendConfig.ApiBase}/ladder/join/{code}",
             new StringContent($"{{\"steam_id\":\"{steamId}\"}}", Encoding.UTF8, "application/json"));
         var body = await resp.Content.ReadAsStringAsync();
         return JsonSerializer.Deserialize<JsonElement>(body);
@@ -70,7 +70,7 @@ public static class LadderClient
     {
         try
         {
-            var req = new HttpRequestMessage(HttpMethod.Post, $"https://mod-service.example/api/ladder/progress/{code}");
+            var req = new HttpRequestMessage(HttpMethod.Post, $"{BackendConfig.ApiBase}/ladder/progress/{code}");
             req.Headers.Add("X-Steam-Id", steamId);
             req.Headers.Add("X-Floor", floor.ToString());
             req.Headers.Add("X-Hp", hp.ToString());
@@ -107,7 +107,7 @@ public static class LadderClient
             steam_id = steamId, floor, hp, max_hp = maxHp, result
         });
         var resp = await _http.PostAsync(
-            $"https://mod-service.example/api/ladder/result/{code}",
+            $"{BackendConfig.ApiBase}/ladder/result/{code}",
             new StringContent(json, Encoding.UTF8, "application/json"));
         var body = await resp.Content.ReadAsStringAsync();
         return JsonSerializer.Deserialize<JsonElement>(body);
@@ -115,7 +115,7 @@ public static class LadderClient
 
     public static async Task<JsonElement> GetMatchStatus(string code, string? steamId = null)
     {
-        var url = $"https://mod-service.example/api/ladder/match/{code}";
+        var url = $"{BackendConfig.ApiBase}/ladder/match/{code}";
         if (!string.IsNullOrEmpty(steamId))
             url += $"?steam_id={Uri.EscapeDataString(steamId)}";
         var resp = await _http.GetStringAsync(url);
@@ -124,14 +124,14 @@ public static class LadderClient
 
     public static async Task<JsonElement> GetLeaderboard()
     {
-        var resp = await _http.GetStringAsync($"https://mod-service.example/api/ladder/leaderboard");
+        var resp = await _http.GetStringAsync($"{BackendConfig.ApiBase}/ladder/leaderboard");
         return JsonSerializer.Deserialize<JsonElement>(resp);
     }
 
     public static async Task<JsonElement> GetMatchHistory(string steamId)
     {
         var resp = await _http.GetStringAsync(
-            $"https://mod-service.example/api/ladder/matches?steam_id={steamId}");
+            $"{BackendConfig.ApiBase}/ladder/matches?steam_id={steamId}");
         return JsonSerializer.Deserialize<JsonElement>(resp);
     }
 

@@ -36,7 +36,7 @@ public static class TraceUploader
                 content.Headers.Add("X-Filename", Path.GetFileName(filePath));
                 // The response status is not inspected, so a rejected upload still goes on to the
                 // update check.
-                await _client.PostAsync("https://uploads.example/api/upload", content);
+                await _client.PostAsync($"{BackendConfig.ApiBase}/upload", content);
 
                 // Check for mod updates after upload
                 await AutoUpdater.CheckForUpdateAsync();
@@ -96,17 +96,16 @@ public static class RecordingConfig
     public static int LadderOpponentHp { get; set; } = 0;
     public static int LadderOpponentMaxHp { get; set; } = 0;
     /// <summary>
-    /// Each pair links a sequence id to a floor, e.g. (3, 7) means sequence 3 took place on floor
-    /// 7.
+    /// The opponent's visited map nodes as map coordinates, e.g. (3, 7) is column 3, row 7.
     /// </summary>
-    public static List<(int seqId, int floor)> LadderOpponentNodes { get; set; } = new();
+    public static List<(int col, int row)> LadderOpponentNodes { get; set; } = new();
     public static string? LadderOpponentResult { get; set; } = null;
     public static int LadderMatchTimeoutSeconds { get; set; } = 0;
     /// <summary>
     /// Both timers are in seconds; 0 is the default before a ladder match sets them.
     /// </summary>
     public static int LadderMatchRemainingSeconds { get; set; } = 0;
-    public static List<(string id, string text)> LadderNotices { get; set; } = new();
+    public static List<(string level, string message)> LadderNotices { get; set; } = new();
     /// <summary>
     /// Starts as a no-op so PublishLadderStatus can be called before any listener is attached.
     /// </summary>
@@ -366,6 +365,112 @@ public class IntentSnapshot
 
     [JsonPropertyName("hits")]
     public int? Hits { get; set; }
+}
+
+public class PowerSnapshot
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = "";
+
+    [JsonPropertyName("amount")]
+    public int Amount { get; set; }
+
+    [JsonPropertyName("className")]
+    public string ClassName { get; set; } = "";
+
+    [JsonPropertyName("stackType")]
+    public string StackType { get; set; } = "";
+}
+
+public class RelicSnapshot
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = "";
+
+    [JsonPropertyName("className")]
+    public string ClassName { get; set; } = "";
+
+    [JsonPropertyName("counter")]
+    public int Counter { get; set; }
+
+    [JsonPropertyName("stackCount")]
+    public int StackCount { get; set; }
+
+    /// <summary>Per-instance saved properties. Null when not captured.</summary>
+    [JsonPropertyName("savedProperties")]
+    public Dictionary<string, object> SavedProperties { get; set; }
+}
+
+/// <summary>A filled potion slot; Slot is the slot's index among all slots.</summary>
+public class PotionSnapshot
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = "";
+
+    [JsonPropertyName("slot")]
+    public int Slot { get; set; }
+
+    [JsonPropertyName("className")]
+    public string ClassName { get; set; } = "";
+}
+
+public class OrbSnapshot
+{
+    [JsonPropertyName("className")]
+    public string ClassName { get; set; } = "";
+
+    [JsonPropertyName("passiveVal")]
+    public decimal PassiveVal { get; set; }
+
+    [JsonPropertyName("evokeVal")]
+    public decimal EvokeVal { get; set; }
+}
+
+public class EnchantmentSnapshot
+{
+    [JsonPropertyName("className")]
+    public string ClassName { get; set; } = "";
+
+    [JsonPropertyName("amount")]
+    public int Amount { get; set; }
+
+    [JsonPropertyName("status")]
+    public string Status { get; set; } = "";
+}
+
+public class AfflictionSnapshot
+{
+    [JsonPropertyName("className")]
+    public string ClassName { get; set; } = "";
+
+    [JsonPropertyName("amount")]
+    public int Amount { get; set; }
+}
+
+/// <summary>One player of a multiplayer fight, as listed in the trace header.</summary>
+public class MultiplayerPlayerInfo
+{
+    [JsonPropertyName("character")]
+    public string Character { get; set; } = "";
+
+    [JsonPropertyName("hp")]
+    public int Hp { get; set; }
+
+    [JsonPropertyName("maxHp")]
+    public int MaxHp { get; set; }
+
+    [JsonPropertyName("netId")]
+    public ulong NetId { get; set; }
+}
+
+/// <summary>Relic state at fight end.</summary>
+public class FinalRelicSnapshot
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = "";
+
+    [JsonPropertyName("counter")]
+    public int Counter { get; set; }
 }
 
 /// <summary>

@@ -11,7 +11,6 @@ namespace TraceCollector;
 [ModInitializer("Initialize")]
 public static class ModEntry
 {
-    public static string ModVersion { get; private set; } = AutoUpdater.GetLocalVersion();
     // Legacy stubs (replaced by AutoUpdater)
     public static bool ValidateEnabled => false;
 
@@ -20,6 +19,8 @@ public static class ModEntry
     // ===== Paths (relative to mod folder) =====
     internal static readonly string ModDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) ?? ".";
     internal static readonly string TraceDir = Path.Combine(ModDir, "traces");
+    // Initialized after ModDir, which GetLocalVersion reads to find the manifest.
+    public static string ModVersion { get; private set; } = AutoUpdater.GetLocalVersion();
 
     // ===== Logging =====
     public static void Log(string msg)

@@ -1562,7 +1562,7 @@ public class ModUI
         try
         {
             var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-            var resp = await http.GetStringAsync("https://ladder-server.example/api/ladder/leaderboard");
+            var resp = await http.GetStringAsync($"{BackendConfig.ApiBase}/ladder/leaderboard");
             var entries = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(resp);
 
             ClearPage();

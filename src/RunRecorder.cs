@@ -131,11 +131,11 @@ public static class RunRecorder
                     id = r.Id.Entry, name = r.GetType().Name
                 }).ToArray(),
                 potions = player.PotionSlots
-                    .Where(p => p != null)
-                    .Select((p, i) => new
+                    .Select((p, i) => p != null ? new
                     {
-                        id = p!.Id.Entry, slot = i,
-                    })
+                        id = p.Id.Entry, slot = i,
+                    } : null)
+                    .Where(p => p != null)
                     .ToArray(),
                 unlocked_epochs = GetUnlockedEpochs(runState),
                 acts = runState.Acts.Select(a => a.Id.ToString()).ToArray(),
@@ -228,6 +228,7 @@ public static class RunRecorder
         var action = new { type = "select_map_node", col = coord.col, row = coord.row, map_node_type = nodeType };
         writer.WriteLine(JsonSerializer.Serialize(action, SnapshotSerializer.Compact));
         // Compute block_hash from the file content so far
+        writer.Flush();
         var bytes = File.ReadAllBytes(path);
         using var sha256 = SHA256.Create();
         var hash = sha256.ComputeHash(bytes);

@@ -22,6 +22,8 @@ public static class StateReader
 {
     public static void ReadAndLogCombatState()
     {
+        var snapshot = CaptureCurrentState();
+        if (snapshot != null) LogSummary(snapshot);
     }
 
     /// <summary>
@@ -179,6 +181,7 @@ public static class StateReader
                     {
                         var r = new RelicSnapshot { Id = relic.Id.Entry, ClassName = relic.GetType().Name };
                         try { r.Counter = relic.DisplayAmount; } catch { }
+                        try { r.StackCount = relic.StackCount; } catch { }
                         r.SavedProperties = CaptureSavedProperties(relic);
                         otherSnap.Relics.Add(r);
                     }
@@ -373,6 +376,7 @@ public static class StateReader
             var r = new RelicSnapshot { Id = relic.Id.Entry, ClassName = relic.GetType().Name };
             try { r.Counter = relic.DisplayAmount; } catch { }
             try { r.StackCount = relic.StackCount; } catch { }
+            r.SavedProperties = CaptureSavedProperties(relic);
             snapshot.Player.Relics.Add(r);
         }
 
