@@ -276,6 +276,8 @@ public partial class ColorRect : Control
 
 public partial class Container : Control
 {
+    // Containers let the mouse pass to their parents, as in the engine.
+    public Container() => MouseFilter = MouseFilterEnum.Pass;
 }
 
 public partial class BoxContainer : Container
