@@ -722,8 +722,10 @@ public static class TraceRecorder
     [HarmonyPatch(nameof(RunManager.CleanUp))]
     public static class PatchRunCleanUp
     {
+        /// <summary>A fight still open when the run is cleaned up never ended: its file is dropped.</summary>
         public static void Prefix()
         {
+            if (_isRecording) CloseFight();
         }
     }
 

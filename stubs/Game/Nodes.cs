@@ -210,6 +210,8 @@ namespace MegaCrit.Sts2.Core.Nodes.Screens
             QueueFree();
             AfterOverlayClosed();
         }
+        // The run's screens go with the run: nothing is left open for the next one.
+        internal static void DropWithRun() { NCardRewardSelectionScreen.Current?.Close(); if (Current != null) { Current.GetParent()?.RemoveChild(Current); Current.QueueFree(); Current = null; } }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void AfterOverlayClosed() { var onClosed = _onClosed; _onClosed = null; onClosed?.Invoke(); }
     }

@@ -214,6 +214,7 @@ namespace MegaCrit.Sts2.Core.Runs
         {
             CombatManager.Instance.Reset();
             Commands.CardSelectCmd.CancelOpenChoice();
+            Nodes.Screens.NRewardsScreen.DropWithRun();
             State = null;
             IsInProgress = IsAbandoned = IsGameOver = IsVictory = false;
             SaveManager.Instance.DeleteCurrentRun();

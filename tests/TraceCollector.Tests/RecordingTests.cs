@@ -154,10 +154,9 @@ public class RecordingTests
             Moves.PlayCard(0, 0);
             Assert.Contains(Q("'replaySource':'source.jsonl','isReplay':true"), File.ReadLines(first).First());
             Moves.EndRun("abandoned"); // the fight never ends
-            Assert.True(File.Exists(first));
+            Assert.False(File.Exists(first));
 
             var second = Made(ModHost.TraceDir, () => { Moves.StartRun("Warden", "SEEDA"); Go(0, 0); }).Single();
-            Assert.False(File.Exists(first));
             Assert.False(TraceRecorder.IsReplay);
             Assert.Null(TraceRecorder.ReplaySourceFile);
             Moves.PlayCard(0, 0);
