@@ -136,6 +136,8 @@ public static class LadderApp
             if (string.IsNullOrEmpty(id)) return Error(400, "steam_id is required");
             lock (s.Gate)
             {
+                s.ExpireQueue();
+                if (s.Queue.Any(e => e.SteamId == id)) return Error(409, "Already in the queue");
                 s.Touch(id, Field(body, "name"));
                 var match = s.EnterQueue(id);
                 return match == null
