@@ -708,6 +708,9 @@ public class ModUI
         var oppLabel = string.IsNullOrWhiteSpace(_ladderOpponentName) ? "Opponent" : _ladderOpponentName;
         var modeInfo = _ladderRanked ? $"vs {oppLabel}  ({_ladderOpponentElo})" : $"vs {oppLabel}";
         AddCenteredTextTo(content, modeInfo, ACCENT, 12);
+        // Floor 0 means no progress from the opponent yet.
+        if (RecordingConfig.LadderOpponentFloor > 0)
+            AddCenteredTextTo(content, $"Floor {RecordingConfig.LadderOpponentFloor}  |  HP {RecordingConfig.LadderOpponentHp}/{RecordingConfig.LadderOpponentMaxHp}", TEXT, 11);
 
         // A timeout of 0 means no timer data, so the countdown line is hidden; five minutes or
         // less turns it accent, zero or below red.

@@ -193,7 +193,7 @@ public class MatchTests
             Assert.True(ModHost.Http.Send(req).IsSuccessStatusCode);
             s.Now = () => DateTime.UtcNow.AddSeconds(3400);
             Assert.True(ModHost.PumpUntil(() => ModHost.Shows("Less than 5 minutes left.") && ModHost.Ui().Contains("Time Left: 3:"), 3.5), ModHost.Ui());
-            Assert.Equal((4, 33, 80), (RecordingConfig.LadderOpponentFloor, RecordingConfig.LadderOpponentHp, RecordingConfig.LadderOpponentMaxHp));
+            Assert.True(ModHost.Shows("Floor 4  |  HP 33/80"), ModHost.Ui());
 
             ModHost.Api(Post, "/ladder/result/" + code, new { steam_id = "20004", result = "died", floor = 4, hp = 0, max_hp = 80 });
             Assert.True(ModHost.PumpUntil(() => ModHost.Shows("Opponent finished on floor 4 (died)."), 3.5), ModHost.Ui());
