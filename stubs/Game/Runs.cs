@@ -208,12 +208,13 @@ namespace MegaCrit.Sts2.Core.Runs
             CleanUp();
             NGame.Instance?.ReturnToMainMenu();
         }
-        // Forgets the run: combat, open choice, state and the run save.
+        // Forgets the run: combat, open choice, rewards screen, state and the run save.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void CleanUp()
         {
             CombatManager.Instance.Reset();
             Commands.CardSelectCmd.CancelOpenChoice();
+            NRun.Instance?.CloseRewardsScreen();
             State = null;
             IsInProgress = IsAbandoned = IsGameOver = IsVictory = false;
             SaveManager.Instance.DeleteCurrentRun();
