@@ -208,7 +208,7 @@ namespace MegaCrit.Sts2.Core.Runs
             CleanUp();
             NGame.Instance?.ReturnToMainMenu();
         }
-        // Forgets the run: combat, open choice, state and the run save.
+        // Forgets the run: combat, open choice, rewards screen, state and the run save.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void CleanUp()
         {
