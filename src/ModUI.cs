@@ -1564,9 +1564,7 @@ public class ModUI
     {
         try
         {
-            var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-            var resp = await http.GetStringAsync($"{BackendConfig.ApiBase}/ladder/leaderboard");
-            var entries = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(resp);
+            var entries = await LadderClient.GetLeaderboard();
 
             ClearPage();
             _titleLabel.Text = "Leaderboard";

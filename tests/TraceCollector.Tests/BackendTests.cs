@@ -97,7 +97,7 @@ public class BackendTests
         var code = StartLadderRun();
         try
         {
-            var dir = RunDir();
+            var dir = ModHost.RunDir();
             var req = new HttpRequestMessage(Post, $"{ModHost.Url}/api/ladder/progress/{code}")
             { Content = new StringContent("{\"type\":\"select_map_node\",\"col\":1,\"row\":0}") };
             foreach (var (k, v) in new[] { ("X-Steam-Id", Guest), ("X-Floor", "3"), ("X-Hp", "50"), ("X-Max-Hp", "80"), ("X-Block-Name", "block_001_map.jsonl") })
@@ -158,7 +158,7 @@ public class BackendTests
             Assert.Equal(new[] { Rank("LbCara"), "LbCara", "1500", "0W 0L 1D" }, Row("LbCara"));
             Assert.Equal(new[] { Rank("123456789012"), "12345678...", "1500", "0W 0L 1D" }, Row("12345678..."));
         }
-        finally { Home(); }
+        finally { ModHost.Home(); }
     }
 
     [Fact]
@@ -178,7 +178,7 @@ public class BackendTests
             Moves.EndRun("abandoned");
             var all = ModHost.Api(Get, "/ladder/matches?steam_id=10001").EnumerateArray().Select(e => e.GetProperty("ranked").GetBoolean()).ToList();
             int Pages(int n) => (n + 9) / 10;
-            Home();
+            ModHost.Home();
             Click("Match History");
             Assert.True(ModHost.PumpUntil(() => ModHost.Shows($"Page 1/{Pages(all.Count)}")), ModHost.Ui());
             Assert.Equal("WIN  vs Rival", Texts().First(t => t.Contains("  vs ")));
@@ -234,7 +234,7 @@ public class BackendTests
                 Assert.True(ModHost.Shows(t), t + "\n" + ModHost.Ui());
             Assert.StartsWith("Private  ", Texts().SkipWhile(t => t != "PLAYING  vs HlFoeD").ElementAt(1));
         }
-        finally { Home(); }
+        finally { ModHost.Home(); }
     }
 
     [Fact]
@@ -245,10 +245,10 @@ public class BackendTests
         Ranked("RtFoe", "boss_killed", "10001", "died");
         var rating = "Your Rating: " + ModHost.Api(Get, "/ladder/leaderboard").EnumerateArray().First(e => e.GetProperty("steam_id").GetString() == "10001").GetProperty("elo");
         var code = StartLadderRun();
-        void Open(string shown) { Home(); Click("Ladder"); Assert.True(ModHost.PumpUntil(() => ModHost.Shows(rating) && ModHost.Shows(shown)), ModHost.Ui()); }
+        void Open(string shown) { ModHost.Home(); Click("Ladder"); Assert.True(ModHost.PumpUntil(() => ModHost.Shows(rating) && ModHost.Shows(shown)), ModHost.Ui()); }
         try
         {
-            var hold = Lock(Path.Combine(RunDir(), "start_run_block.jsonl"));
+            var hold = Lock(Path.Combine(ModHost.RunDir(), "start_run_block.jsonl"));
             Moves.EndRun("abandoned");
             Open(Active);
             hold.Dispose();
@@ -281,13 +281,13 @@ public class BackendTests
             Result(code, Guest, "died");
         }
         ModHost.Pump(5);
-        Home();
+        ModHost.Home();
     }
 
     /// <summary>Ladder > Private Match > Create Match in the overlay; the guest joins over HTTP.</summary>
     private static string StartLadderRun()
     {
-        Home();
+        ModHost.Home();
         Click("Ladder", "Private Match", "Create Match");
         Assert.True(ModHost.PumpUntil(() => ModHost.Ui().Contains("\"Code: ")));
         var code = Regex.Match(ModHost.Ui(), "\"Code: (\\w+)\"").Groups[1].Value;
@@ -325,12 +325,6 @@ public class BackendTests
 
     private static FileStream Lock(string path) => new(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
 
-    private static string RunDir()
-    {
-        lock (ModHost.Log)
-            return Path.Combine(ModHost.RunsDir, Regex.Match(ModHost.Log.Last(l => l.Contains("Started recording run: ")), @"run: (\S+)").Groups[1].Value);
-    }
-
     private static MatchSide Host(string code) { lock (S.Gate) return S.Matches[code].Host; }
 
     private static List<TraceUpload> Uploads() { lock (S.Gate) return S.Uploads.ToList(); }
@@ -348,14 +342,4 @@ public class BackendTests
 
     private static string[] Row(string name) =>
         Visible().OfType<Label>().First(l => l.Text == name).GetParent().GetChildren().OfType<Label>().Select(l => l.Text).ToArray();
-
-    /// <summary>Presses the panel's back button until the main page shows.</summary>
-    private static void Home()
-    {
-        for (var i = 0; i < 8 && Visible().OfType<Label>().FirstOrDefault(l => l.Text == "←") is { } glyph; i++)
-        {
-            ((Button)glyph.GetParent().GetChildren()[0]).EmitSignalPressed();
-            ModHost.Pump();
-        }
-    }
 }

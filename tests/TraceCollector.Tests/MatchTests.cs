@@ -19,7 +19,7 @@ public class MatchTests
     [Fact]
     public void RankedQueueSearchesCancelsAndLaunchesWhenASecondPlayerQueues()
     {
-        Home();
+        ModHost.Home();
         ModHost.Click("Ladder");
         ModHost.Click("Ranked");
         ModHost.Click("Find Match");
@@ -47,7 +47,7 @@ public class MatchTests
     [Fact]
     public void QueueSearchShowsServerErrorsExpiresAndBackCancels()
     {
-        Home();
+        ModHost.Home();
         ModHost.Click("Ladder");
         ModHost.Click("Ranked");
         var s = LadderApp.State(ModHost.Server);
@@ -79,14 +79,14 @@ public class MatchTests
         {
             s.Now = () => DateTime.UtcNow;
             ModHost.Api(HttpMethod.Delete, "/ladder/queue?steam_id=10001");
-            Home();
+            ModHost.Home();
         }
     }
 
     [Fact]
     public void PrivateMatchHostSharesTheCodeAndLaunchesWhenTheGuestJoins()
     {
-        Home();
+        ModHost.Home();
         ModHost.Click("Ladder");
         ModHost.Click("Private Match");
         ModHost.Click("Create Match");
@@ -110,7 +110,7 @@ public class MatchTests
     [Fact]
     public void JoinByCodeIgnoresAnEmptyCodeShowsServerErrorsAndLaunchesTheGuest()
     {
-        Home();
+        ModHost.Home();
         ModHost.Click("Ladder");
         ModHost.Click("Private Match");
         try
@@ -144,7 +144,7 @@ public class MatchTests
             // The opponent waits in the queue without a name, so Find Match is matched at once
             // and the opponent is shown by the start of the id.
             ModHost.Api(Post, "/ladder/queue", new { steam_id = "76561198000000042" });
-            Home();
+            ModHost.Home();
             ModHost.Click("Ladder");
             ModHost.Click("Ranked");
             ModHost.Click("Find Match");
@@ -177,7 +177,7 @@ public class MatchTests
         try
         {
             ModHost.Api(Post, "/ladder/queue", new { steam_id = "20004", name = "Climber" });
-            Home();
+            ModHost.Home();
             ModHost.Click("Ladder");
             ModHost.Click("Ranked");
             ModHost.Click("Find Match");
@@ -225,12 +225,6 @@ public class MatchTests
             Assert.True(ModHost.PumpUntil(() => ModUI._ladderStatusMessage is { } m && !m.StartsWith("Submitting"), 15), ModUI._ladderStatusMessage);
         }
         Assert.False(RecordingConfig.IsLadderRun);
-        Home();
-    }
-
-    private static void Home()
-    {
-        for (var i = 0; i < 6 && ModHost.Shows("←"); i++) ModHost.Click("←");
-        Assert.True(ModHost.Shows("Match History"), ModHost.Ui());
+        ModHost.Home();
     }
 }

@@ -65,6 +65,20 @@ public static class ModHost
 
     public static string Ui() => GameHost.DumpOverlay();
 
+    /// <summary>Presses the panel's back button until the main page shows.</summary>
+    public static void Home()
+    {
+        for (var i = 0; i < 8 && Shows("←"); i++) { Click("←"); Pump(); }
+        Assert.True(Shows("Match History"), Ui());
+    }
+
+    /// <summary>The folder of the run the mod started recording last.</summary>
+    public static string RunDir()
+    {
+        lock (Log)
+            return Path.Combine(RunsDir, Log.Last(l => l.Contains("Started recording run: ")).Split("run: ")[1].Split(' ')[0]);
+    }
+
     /// <summary>A call to the backend as the second player would make it.</summary>
     public static JsonElement Api(HttpMethod method, string path, object? body = null)
     {

@@ -25,7 +25,7 @@ public class RunBranchTests : IDisposable
     public void RunBlocksCoverTheSphereTheNextActPotionsAndTheShop()
     {
         Moves.StartRun("Tinker", "RECRUN2");
-        var dir = RunDir();
+        var dir = ModHost.RunDir();
         Moves.OpenMap(); Moves.EnterNode(2, 0);
         WinAndLeave();
         Moves.OpenMap(); Moves.EnterNode(2, 1);
@@ -80,10 +80,10 @@ public class RunBranchTests : IDisposable
     public void ARepeatedRunGetsItsOwnFolder()
     {
         Moves.StartRun("Seer", "RECAGAIN1");
-        var first = RunDir();
+        var first = ModHost.RunDir();
         Moves.EndRun("abandoned");
         Moves.StartRun("Seer", "RECAGAIN1");
-        var second = RunDir();
+        var second = ModHost.RunDir();
         Moves.EndRun("abandoned");
         Assert.NotEqual(first, second);
         Assert.StartsWith(Path.GetFileName(first)[..20], Path.GetFileName(second));
@@ -101,12 +101,6 @@ public class RunBranchTests : IDisposable
         Directory.Exists(ModHost.TraceDir) ? Directory.GetFiles(ModHost.TraceDir, "*.jsonl").ToHashSet() : new();
 
     private static string[] Runs() => Directory.Exists(ModHost.RunsDir) ? Directory.GetDirectories(ModHost.RunsDir) : [];
-
-    private static string RunDir()
-    {
-        lock (ModHost.Log)
-            return Path.Combine(ModHost.RunsDir, ModHost.Log.Last(l => l.Contains("Started recording run: ")).Split("run: ")[1].Split(' ')[0]);
-    }
 
     private static List<JsonElement> Read(string path) =>
         File.ReadAllLines(path).Select(l => JsonDocument.Parse(l).RootElement.Clone()).ToList();
