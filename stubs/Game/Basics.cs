@@ -164,7 +164,7 @@ namespace MegaCrit.Sts2.Core.Debug
 
 namespace MegaCrit.Sts2.Core.Platform
 {
-    public enum PlatformType { None, Steam }
+    public enum PlatformType { Steam }
 
     // The sign-in: the local player's id on the platform.
     public static class PlatformUtil
@@ -191,7 +191,6 @@ namespace MegaCrit.Sts2.Core.Assets
     public static class PreloadManager
     {
         private static readonly Dictionary<string, Resource> Loaded = new();
-        public static IReadOnlyCollection<string> LoadedPaths => Loaded.Keys;
         public static Task LoadRunAssets(IEnumerable<CharacterModel> characters)
         {
             foreach (var character in characters) Load($"characters/{character.Id.Entry}");

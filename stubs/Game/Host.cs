@@ -94,17 +94,6 @@ public static class GameHost
     // One frame of the engine tree.
     public static void Frame() => Tree.Step(FrameSeconds);
 
-    // Runs frames in real time (about 30 a second) for that long.
-    public static void RunFor(double seconds)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        do
-        {
-            Frame();
-            Thread.Sleep(TimeSpan.FromSeconds(FrameSeconds));
-        } while (DateTime.UtcNow < end);
-    }
-
     // ── Simulated input ────────────────────────────────────
 
     // The nodes the mods added to the root (everything but the game's own root node).

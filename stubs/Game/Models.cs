@@ -18,8 +18,8 @@ using MegaCrit.Sts2.Core.Unlocks;
 
 namespace MegaCrit.Sts2.Core.Entities.Models
 {
-    public enum PowerStackType { Counter, Single }
-    public enum EnchantmentStatus { Normal, Spent }
+    public enum PowerStackType { Counter }
+    public enum EnchantmentStatus { Normal }
 }
 
 namespace MegaCrit.Sts2.Core.Entities.Potions
@@ -29,10 +29,10 @@ namespace MegaCrit.Sts2.Core.Entities.Potions
 
 namespace MegaCrit.Sts2.Core.Entities.Cards
 {
-    public enum CardType { Attack, Skill, Power, Status, Curse }
-    public enum TargetType { None, Self, AnyEnemy, AllEnemies, RandomEnemy }
-    public enum CardKeyword { Exhaust, Ethereal, Retain, Unplayable }
-    [Flags] public enum CostModifiers { None = 0, Temporary = 1, Permanent = 2, All = 3 }
+    public enum CardType { Attack, Skill, Power }
+    public enum TargetType { None, Self, AnyEnemy, AllEnemies }
+    public enum CardKeyword { Exhaust, Unplayable }
+    [Flags] public enum CostModifiers { Temporary = 1, All = 3 }
 
     public class EnergyCost(int baseCost, bool costsX)
     {

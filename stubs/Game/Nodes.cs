@@ -391,7 +391,6 @@ namespace MegaCrit.Sts2.Core.Nodes.Audio
         public NAudioManager() => (Name, Instance) = ("AudioManager", this);
         public static NAudioManager? Instance { get; private set; }
         public string? CurrentMusic { get; private set; }
-        public void PlayMusic(string track) => CurrentMusic = track;
         public void StopMusic() => CurrentMusic = null;
     }
 }

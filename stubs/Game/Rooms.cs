@@ -247,7 +247,6 @@ namespace MegaCrit.Sts2.Core.Events.Custom.CrystalSphereEvent
             _cells = Enumerable.Range(0, Size * Size).Select(i => new CrystalSphereCell(i % Size, i / Size, rng.NextInt(4) == 0 ? 10 : 0)).ToList();
         }
         public CrystalSphereToolType CrystalSphereTool { get; private set; } = CrystalSphereToolType.Small;
-        public IReadOnlyList<CrystalSphereCell> Cells => _cells;
         public int DivinationsLeft { get; private set; } = 4;
         public int GoldFound { get; private set; }
         public bool IsFinished { get; private set; }

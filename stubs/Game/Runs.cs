@@ -59,7 +59,7 @@ namespace MegaCrit.Sts2.Core.Map
 
 namespace MegaCrit.Sts2.Core.Runs
 {
-    public enum GameMode { Standard, Daily, Custom }
+    public enum GameMode { Standard }
 
     public interface IRunState
     {

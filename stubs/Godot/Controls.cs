@@ -181,23 +181,12 @@ public partial class Control : CanvasItem
 
     public void EmitSignalMouseEntered() => MouseEntered?.Invoke();
 
-    public void EmitSignalMouseExited() => MouseExited?.Invoke();
-
     /// <summary>Gives the control focus, then raises FocusEntered.</summary>
     public void EmitSignalFocusEntered()
     {
         _hasFocus = true;
         FocusEntered?.Invoke();
     }
-
-    /// <summary>Takes focus away, then raises FocusExited.</summary>
-    public void EmitSignalFocusExited()
-    {
-        _hasFocus = false;
-        FocusExited?.Invoke();
-    }
-
-    public void EmitSignalResized() => Resized?.Invoke();
 }
 
 public partial class BaseButton : Control

@@ -204,8 +204,6 @@ public partial class Node : GodotObject
         return node!;
     }
 
-    public T GetNode<T>(string path) where T : class => (T)(object)GetNode(path);
-
     /// <summary>Resolves "A/B", "../A", "." and absolute "/root/A" paths.</summary>
     public Node? GetNodeOrNull(string path)
     {
@@ -227,8 +225,6 @@ public partial class Node : GodotObject
         }
         return current;
     }
-
-    public T? GetNodeOrNull<T>(string path) where T : class => GetNodeOrNull(path) as T;
 
     /// <summary>The nearest viewport at or above this node.</summary>
     public Viewport? GetViewport()

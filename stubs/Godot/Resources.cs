@@ -47,7 +47,6 @@ public static partial class ResourceLoader
 {
     public enum CacheMode
     {
-        Ignore,
         Reuse,
     }
 

@@ -70,18 +70,8 @@ public static class LadderApp
             if (string.IsNullOrEmpty(name)) return Error(400, "X-Filename header is required");
             using var ms = new MemoryStream();
             await req.Body.CopyToAsync(ms);
-            lock (s.Gate) s.Uploads.Add(new TraceUpload(name, ms.ToArray(), s.Now()));
-            return Results.Json(new { status = "ok", filename = name, size = ms.Length });
-        });
-
-        api.MapGet("/uploads", (LadderState s) =>
-        {
-            lock (s.Gate)
-                return Results.Json(new
-                {
-                    count = s.Uploads.Count,
-                    uploads = s.Uploads.Select(u => new { filename = u.FileName, size = u.Data.Length, received_at = u.ReceivedUtc }).ToList(),
-                });
+            lock (s.Gate) s.Uploads.Add(new TraceUpload(name, ms.ToArray()));
+            return Results.Json(new { status = "ok" });
         });
 
         api.MapGet("/version", (LadderState s) => Results.Json(new { version = ManifestVersion(s.Options.UpdateDir) }));
@@ -211,7 +201,6 @@ public static class LadderApp
                     perspective = new
                     {
                         steam_id = id ?? "",
-                        role = side == null ? null : side == m.Host ? "host" : "guest",
                         notices = side == null ? new List<object>() : Notices(s, m, side, m.OpponentOf(id!)),
                     },
                 });
@@ -238,7 +227,7 @@ public static class LadderApp
                 var opp = m.OpponentOf(id);
                 return Results.Json(new
                 {
-                    status = "ok", code = m.Code, block = blockName, blocks = side.Blocks.Count,
+                    status = "ok", code = m.Code,
                     opponent = opp == null ? EmptySideView() : SideView(s, m, opp),
                 });
             }
@@ -279,7 +268,7 @@ public static class LadderApp
             lock (s.Gate)
                 return Results.Json(s.Players.Values.Where(p => p.Ranked)
                     .OrderByDescending(p => p.Elo).ThenByDescending(p => p.Wins).ThenBy(p => p.SteamId, StringComparer.Ordinal)
-                    .Select((p, i) => new { rank = i + 1, steam_id = p.SteamId, name = p.Name, elo = p.Elo, wins = p.Wins, losses = p.Losses, draws = p.Draws })
+                    .Select(p => new { steam_id = p.SteamId, name = p.Name, elo = p.Elo, wins = p.Wins, losses = p.Losses, draws = p.Draws })
                     .ToList());
         });
 
@@ -355,13 +344,12 @@ public static class LadderApp
         {
             code = m.Code, ranked = m.Ranked, status = m.Status,
             seed = m.Seed, character = m.Character, ascension = m.Ascension,
-            created_at = m.CreatedUtc,
             opponent_name = opp == null ? "" : s.NameOf(opp.SteamId),
             opponent_steam_id = opp?.SteamId ?? "",
             outcome = me.Outcome ?? m.Status,
             elo_change = me.EloChange,
             my_floor = me.Floor, my_hp = me.Hp, my_max_hp = me.MaxHp, my_result = me.Result,
-            opponent_floor = opp?.Floor ?? 0, opponent_result = opp?.Result,
+            opponent_floor = opp?.Floor ?? 0,
         };
     }
 }

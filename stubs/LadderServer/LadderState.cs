@@ -13,7 +13,7 @@ public sealed class LadderOptions
     public string[] Characters { get; set; } = { "Warden", "Tinker", "Seer" };
 }
 
-public sealed record TraceUpload(string FileName, byte[] Data, DateTime ReceivedUtc);
+public sealed record TraceUpload(string FileName, byte[] Data);
 
 public sealed class PlayerRecord
 {
