@@ -206,7 +206,6 @@ public static class GameHost
         if (field == null) return "no visible text field";
         field.EmitSignalFocusEntered();
         field.Text = text;
-        field.EmitSignalTextChanged(text);
         return null;
     }
 }

@@ -39,10 +39,13 @@ public static class ModHost
     /// <summary>Makes sure the game is up with the mod loaded.</summary>
     public static void Start() { }
 
+    /// <summary>Makes this thread the engine's main thread: the UI's awaits resume in its frames.</summary>
+    private static void MainThread() => SynchronizationContext.SetSynchronizationContext(new GodotSynchronizationContext());
+
     /// <summary>Runs frames on this thread as the engine's main thread.</summary>
     public static void Pump(int frames = 1)
     {
-        SynchronizationContext.SetSynchronizationContext(new GodotSynchronizationContext());
+        MainThread();
         for (var i = 0; i < frames; i++) GameHost.Frame();
     }
 
@@ -59,7 +62,11 @@ public static class ModHost
         return condition();
     }
 
-    public static void Click(string text) => Assert.Null(GameHost.Click(text));
+    public static void Click(string text)
+    {
+        MainThread();
+        Assert.Null(GameHost.Click(text));
+    }
 
     public static bool Shows(string text) => GameHost.FindVisible(text) != null;
 
@@ -68,7 +75,15 @@ public static class ModHost
     /// <summary>Presses the panel's back button until the main page shows.</summary>
     public static void Home()
     {
-        for (var i = 0; i < 8 && Shows("←"); i++) { Click("←"); Pump(); }
+        // The panel's ← is a glyph label over its button (a history page has a pager ← too).
+        static IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
+        MainThread();
+        for (var i = 0; i < 8 && GameHost.OverlayRoots.SelectMany(All).OfType<Label>()
+                 .FirstOrDefault(l => l.Text == "←" && l.IsVisibleInTree()) is { } glyph; i++)
+        {
+            ((BaseButton)glyph.GetParent().GetChildren()[0]).EmitSignalPressed();
+            Pump();
+        }
         Assert.True(Shows("Match History"), Ui());
     }
 
