@@ -847,14 +847,16 @@ public class ModUI
 
     /// <summary>
     /// Loops until polling is turned off by a match, expiry, cancel or error elsewhere; the check
-    /// after the delay stops a cancelled search from acting on one more response.
+    /// after the delay stops a cancelled search from acting on one more response. A loop whose
+    /// search was replaced by a newer one (another start time) stops as well.
     /// </summary>
     private async void PollQueue(string steamId)
     {
-        while (_queuePolling)
+        var searchStartedAtMs = _queueStartedAtMs;
+        while (_queuePolling && searchStartedAtMs == _queueStartedAtMs)
         {
             await Task.Delay(2000);
-            if (!_queuePolling) break;
+            if (!_queuePolling || searchStartedAtMs != _queueStartedAtMs) break;
 
             try
             {
@@ -1198,6 +1200,8 @@ public class ModUI
         {
             var steamId = LadderClient.GetSteamId();
             var doc = await LadderClient.GetMatchStatus(code, steamId);
+            // The label may have been freed by a page change or rebuild while the request ran.
+            if (!GodotObject.IsInstanceValid(target)) return;
             var host = doc.GetProperty("host");
             var guest = doc.GetProperty("guest");
             var hostId = host.GetProperty("steam_id").GetString() ?? "";
@@ -1226,6 +1230,7 @@ public class ModUI
         catch (Exception ex)
         {
             ModEntry.Log($"Active ladder banner error: {ex.Message}");
+            if (!GodotObject.IsInstanceValid(target)) return;
             target.Text = "";
             target.Visible = false;
         }
@@ -1362,7 +1367,9 @@ public class ModUI
         hbox.AddChild(textCol);
 
         var code = match.GetProperty("code").GetString() ?? "";
-        var ranked = match.GetProperty("ranked").GetBoolean() ? "Ranked" : "Private";
+        // A match without a "ranked" field counts as private, as in the filter.
+        var rankedMatch = match.TryGetProperty("ranked", out var rankedEl) && rankedEl.GetBoolean();
+        var ranked = rankedMatch ? "Ranked" : "Private";
         var character = match.GetProperty("character").GetString() ?? "?";
         var ascension = match.GetProperty("ascension").GetInt32();
         var opponent = match.GetProperty("opponent_name").GetString();
@@ -1405,7 +1412,7 @@ public class ModUI
 
         // Rating changes are shown only for finished ranked matches; the opponent's change is
         // shown as the exact negative of the player's, e.g. +16 shows "(opp -16)".
-        if (match.GetProperty("ranked").GetBoolean() && status == "done")
+        if (rankedMatch && status == "done")
             secondary.Add($"MMR {FormatRatingDelta(r)}  (opp {FormatRatingDelta(-r)})");
         if (!string.IsNullOrEmpty(myResult))
             secondary.Add(myResult!);
@@ -1558,13 +1565,15 @@ public class ModUI
 
     /// <summary>
     /// The page is rebuilt only after the download finishes, so "Loading..." stays until then;
-    /// errors replace the page with the message.
+    /// errors replace the page with the message. A result that arrives after the user has left
+    /// the page is dropped.
     /// </summary>
     private async void FetchLeaderboard()
     {
         try
         {
             var entries = await LadderClient.GetLeaderboard();
+            if (_currentPage != "leaderboard") return;
 
             ClearPage();
             _titleLabel.Text = "Leaderboard";
@@ -1618,6 +1627,7 @@ public class ModUI
         }
         catch (Exception ex)
         {
+            if (_currentPage != "leaderboard") return;
             ClearPage();
             _titleLabel.Text = "Leaderboard";
             AddText("Error: " + ex.Message, new Color(1f, 0.3f, 0.3f, 1f), 11);

@@ -41,6 +41,7 @@ public static class LadderApp
     public static string BoundUrl(WebApplication app) =>
         app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
 
+    private static readonly JsonSerializerOptions OmitNulls = new(JsonSerializerDefaults.Web) { DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull };
     private static IResult Error(int status, string message) => Results.Json(new { error = message }, statusCode: status);
 
     private static async Task<JsonElement> ReadJson(HttpRequest req)
@@ -277,7 +278,7 @@ public static class LadderApp
             if (string.IsNullOrEmpty(id)) return Error(400, "steam_id is required");
             lock (s.Gate)
                 return Results.Json(s.Matches.Values.Where(m => m.SideOf(id) != null)
-                    .OrderByDescending(m => m.CreatedUtc).Select(m => HistoryView(s, m, id)).ToList());
+                    .OrderByDescending(m => m.CreatedUtc).Select(m => HistoryView(s, m, id)).ToList(), OmitNulls);
         });
     }
 
@@ -342,7 +343,8 @@ public static class LadderApp
         var opp = m.OpponentOf(id);
         return new
         {
-            code = m.Code, ranked = m.Ranked, status = m.Status,
+            // A private match has no ranked field: the mod counts a missing one as private.
+            code = m.Code, ranked = m.Ranked ? true : (bool?)null, status = m.Status,
             seed = m.Seed, character = m.Character, ascension = m.Ascension,
             opponent_name = opp == null ? "" : s.NameOf(opp.SteamId),
             opponent_steam_id = opp?.SteamId ?? "",

@@ -150,7 +150,14 @@ public class BackendTests
         string Rank(string id) => (board.IndexOf(id) + 1).ToString();
         try
         {
-            Click("Ladder", "Ranked", "Leaderboard");
+            // Back before the download finishes: the ranked page stays as it is.
+            Click("Ladder", "Ranked");
+            ModHost.Click("Leaderboard");
+            ModHost.Click("←");
+            ModHost.PumpUntil(() => false, 1);
+            Assert.True(ModHost.Shows("Find Match") && !ModHost.Shows("W/L/D"), ModHost.Ui());
+
+            Click("Leaderboard");
             Assert.True(ModHost.PumpUntil(() => ModHost.Shows("LbAlice")), ModHost.Ui());
             Assert.True(ModHost.Shows("W/L/D"));
             Assert.Equal(new[] { Rank("LbAlice"), "LbAlice", "1516", "1W 0L" }, Row("LbAlice"));
@@ -176,7 +183,7 @@ public class BackendTests
             Thread.Sleep(1100);
             Moves.StartRun("Seer");
             Moves.EndRun("abandoned");
-            var all = ModHost.Api(Get, "/ladder/matches?steam_id=10001").EnumerateArray().Select(e => e.GetProperty("ranked").GetBoolean()).ToList();
+            var all = ModHost.Api(Get, "/ladder/matches?steam_id=10001").EnumerateArray().Select(e => e.TryGetProperty("ranked", out var r) && r.GetBoolean()).ToList();
             int Pages(int n) => (n + 9) / 10;
             ModHost.Home();
             Click("Match History");

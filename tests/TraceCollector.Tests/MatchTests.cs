@@ -29,19 +29,30 @@ public class MatchTests
         ModHost.Click("Cancel Search");
         Assert.True(ModHost.Shows("Search cancelled.") && ModHost.Shows("Find Match"), ModHost.Ui());
         Assert.True(ModHost.PumpUntil(() => Since() == null));
-        ModHost.PumpUntil(() => false, 2.5); // the cancelled search's poll wakes and stops
 
+        var s = LadderApp.State(ModHost.Server);
         try
         {
+            // Find Match again at once: only the new search polls the backend, every 2 s (each
+            // poll reads the backend's clock once).
             ModHost.Click("Find Match");
             Assert.True(ModHost.PumpUntil(() => Since() != null));
+            var polls = 0;
+            s.Now = () => { Interlocked.Increment(ref polls); return DateTime.UtcNow; };
+            ModHost.PumpUntil(() => false, 4.5);
+            s.Now = () => DateTime.UtcNow;
+            Assert.InRange(polls, 1, 3);
             var doc = ModHost.Api(Post, "/ladder/queue", new { steam_id = "20001", name = "Rival" });
             Assert.Equal("matched", doc.GetProperty("status").GetString());
             AwaitLaunch("vs Rival");
             Assert.Equal(doc.GetProperty("match").GetProperty("code").GetString(), RecordingConfig.LadderCode);
             Assert.True(RecordingConfig.LadderRanked);
         }
-        finally { EndLadderRun(); }
+        finally
+        {
+            s.Now = () => DateTime.UtcNow;
+            EndLadderRun();
+        }
     }
 
     [Fact]
