@@ -469,7 +469,7 @@ namespace TraceCollector
             try
             {
                 var state = GetRunState();
-                return state?.Players.FirstOrDefault();
+                return MegaCrit.Sts2.Core.Context.LocalContext.GetMe(state);
             }
             catch
             {

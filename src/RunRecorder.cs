@@ -350,9 +350,9 @@ public static class RunRecorder
         var runState = GetRunState();
         var path = Path.Combine(_runDir, "end_run_block.jsonl");
         using var writer = new StreamWriter(path);
-        // "won" only means the local creature exists and is alive at cleanup; a missing player is
-        // recorded as "lost".
-        string result = player?.Creature != null && !player.Creature.IsDead ? "won" : "lost";
+        // An abandoned run is "abandoned"; otherwise "won" only means the local creature exists and
+        // is alive at cleanup; a missing player is recorded as "lost".
+        string result = RunManager.Instance.IsAbandoned ? "abandoned" : player?.Creature != null && !player.Creature.IsDead ? "won" : "lost";
         var end = new
         {
             type = "header",
@@ -382,9 +382,8 @@ public static class RunRecorder
         {
             var state = GetRunState();
             if (state == null) return null;
-            // Takes the first player in the run, which in multiplayer need not be the local player
-            // used at StartRun.
-            return state.Players.FirstOrDefault();
+            // The local player, as at StartRun.
+            return LocalContext.GetMe(state);
         }
         catch { return null; }
     }
@@ -408,6 +407,7 @@ public static class RunRecorder
     }
 
     private static List<string> _pendingCardOffer;
+    private static Reward _pendingCardReward;
     private static bool _pendingCardOfferSelectionRecorded;
     private static List<CardModel> _pendingSelectionOptions;
     private static System.Collections.IList _currentRewardsList;
@@ -1070,9 +1070,9 @@ public static class RunRecorder
         if (!_isRecording || _runDir == null) return;
         try
         {
-            // While an offer is pending a second CardReward click is ignored, so repeated clicks
-            // on the same card reward are not recorded twice.
-            if (reward is CardReward && _pendingCardOffer != null)
+            // While an offer is pending a second click on the same card reward is ignored, so
+            // repeated clicks on it are not recorded twice.
+            if (reward is CardReward && _pendingCardOffer != null && reward == _pendingCardReward)
             {
                 RecordingConfig.Log("[RunRecorder] Reward: suppress duplicate CardReward click while card selection is pending");
                 return;
@@ -1084,6 +1084,7 @@ public static class RunRecorder
             if (reward is CardReward cardReward)
             {
                 _pendingCardOffer = cardReward.Cards.Select(c => c.Id.Entry).ToList();
+                _pendingCardReward = cardReward;
                 _pendingCardOfferSelectionRecorded = false;
                 RecordingConfig.Log($"[RunRecorder] Reward: reward_click index={rewardIndex} type={rewardType} cards=[{string.Join(",", _pendingCardOffer)}]");
             }
@@ -1093,8 +1094,11 @@ public static class RunRecorder
             }
 
             // The clicked reward is removed from the list so the indices of later clicks match the
-            // shrunken screen, e.g. after clicking index 0 of three the old index 2 becomes 1.
-            if (_currentRewardsList != null && rewardIndex >= 0 && rewardIndex < _currentRewardsList.Count)
+            // shrunken screen, e.g. after clicking index 0 of three the old index 2 becomes 1. A card
+            // reward stays on the screen until its card is picked, a potion reward while every slot
+            // is full.
+            var staysOnScreen = reward is CardReward || (reward is PotionReward && GetCurrentPlayer()?.PotionSlots.Contains(null) == false);
+            if (!staysOnScreen && _currentRewardsList != null && rewardIndex >= 0 && rewardIndex < _currentRewardsList.Count)
                 _currentRewardsList.RemoveAt(rewardIndex);
         }
         catch (Exception ex) { RecordingConfig.Log("[RunRecorder] RecordRewardClick error: " + ex.Message); }
@@ -1139,6 +1143,7 @@ public static class RunRecorder
                 pile_options = _pendingCardOffer.ToArray()
             });
             RecordingConfig.Log($"[RunRecorder] Reward: select_cards {cardId} index={choiceIdx}");
+            _currentRewardsList?.Remove(_pendingCardReward);
             _pendingCardOffer = null;
             _pendingCardOfferSelectionRecorded = false;
         }
@@ -1162,6 +1167,7 @@ public static class RunRecorder
             // The offer stays pending so the following deck add can see it was already recorded
             // and clear it.
             _pendingCardOfferSelectionRecorded = true;
+            _currentRewardsList?.Remove(_pendingCardReward);
             RecordingConfig.Log($"[RunRecorder] Reward(UI): select_cards {cardId} index={choiceIdx}");
         }
         catch (Exception ex)
@@ -1361,9 +1367,9 @@ public static class RunRecorder
                 }
                 else if (__instance is MerchantCardRemovalEntry)
                 {
-                    section = "remove";
-                    // Card removal has one slot, so its index is always 0.
-                    index = 0;
+                    // A removal click is recorded by PatchShopCardRemoval, whose override runs for
+                    // every removal click, whether or not it calls this base method.
+                    return;
                 }
                 RunRecorder._rewardActions.Add(new { type = "shop_click", section, index });
                 RecordingConfig.Log($"[RunRecorder] Shop: shop_click section={section} index={index}");
@@ -1383,7 +1389,8 @@ public static class RunRecorder
             try
             {
                 EnsureRewardBlock("shop");
-                // This patch and the base shop patch can both fire for one removal click.
+                // Card removal has one slot, so its index is always 0; the base shop patch leaves
+                // removal clicks to this one.
                 RunRecorder._rewardActions.Add(new { type = "shop_click", section = "remove", index = 0 });
                 RecordingConfig.Log("[RunRecorder] Shop: shop_click section=remove index=0");
             }
@@ -1424,6 +1431,9 @@ public static class RunRecorder
     [HarmonyPatch(typeof(PotionModel), nameof(PotionModel.EnqueueManualUse))]
     public static class PatchPotionUse
     {
+        // The potion just used: the game's discard of it afterwards is part of the use.
+        internal static PotionModel UsedPotion;
+
         public static void Prefix(PotionModel __instance)
         {
             if (!_isRecording || _runDir == null) return;
@@ -1434,6 +1444,7 @@ public static class RunRecorder
                 var potionIdx = __instance.Owner?.GetPotionSlotIndex(__instance) ?? -1;
                 EnsureRewardBlock("potion_use");
                 RunRecorder._rewardActions.Add(new { type = "use_potion", potion_id = __instance.Id.Entry, slot = potionIdx });
+                UsedPotion = __instance;
                 RecordingConfig.Log($"[RunRecorder] Potion use (out of combat): {__instance.Id.Entry} slot={potionIdx}");
             }
             catch (Exception ex) { RecordingConfig.Log("[RunRecorder] PotionUse error: " + ex.Message); }
@@ -1447,6 +1458,7 @@ public static class RunRecorder
         {
             if (!_isRecording || _runDir == null) return;
             if (CombatManager.Instance.IsInProgress) return;
+            if (__instance == PatchPotionUse.UsedPotion) { PatchPotionUse.UsedPotion = null; return; }
             try
             {
                 var owner = __instance.Owner;

@@ -288,6 +288,9 @@ public static class TraceRecorder
 
         _currentTracePath = null;
         _currentCombatBlockIndex = -1;
+        // The hasher of a fight that never reached its combat end is released here.
+        _traceHasher?.Dispose();
+        _traceHasher = null;
         // Replay flags apply to a single fight and are cleared here so the next fight is recorded
         // as a normal one.
         IsReplay = false;
@@ -520,6 +523,8 @@ public static class TraceRecorder
     public static class PatchBeforePotionUsed
     {
         private static int _pendingPotionSlot = -1;
+        // The potion just used: the game's discard of it afterwards is part of the use.
+        internal static PotionModel? UsedPotion;
 
         public static void Postfix(IRunState runState, MegaCrit.Sts2.Core.Combat.CombatState combatState,
             PotionModel potion, Creature? target)
@@ -537,6 +542,7 @@ public static class TraceRecorder
                 }
                 // Capture slot NOW — Discard() later sets owner to null
                 _pendingPotionSlot = potion.Owner?.GetPotionSlotIndex(potion) ?? -1;
+                UsedPotion = potion;
                 WriteAction(new ActionSnapshot
                 {
                     Type = "use_potion",
@@ -560,6 +566,7 @@ public static class TraceRecorder
             // Potion discards outside a live fight are not combat actions and are not recorded.
             if (!_isRecording || !IsInFight) return;
             if (!CombatManager.Instance.IsInProgress) return;
+            if (__instance == PatchBeforePotionUsed.UsedPotion) { PatchBeforePotionUsed.UsedPotion = null; return; }
 
             try
             {

@@ -196,7 +196,7 @@ namespace MegaCrit.Sts2.Core.Models
                 : CardSelectCmd.Selector != null ? "a card choice is open" : "";
             return reason.Length == 0;
         }
-        // The player uses the potion: the hook runs (in combat), the effect happens, the slot empties.
+        // The player uses the potion: the hook runs (in combat), the effect happens, the potion is discarded.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void EnqueueManualUse()
         {
@@ -210,7 +210,7 @@ namespace MegaCrit.Sts2.Core.Models
             var combat = CombatManager.Instance.IsInProgress ? CombatManager.Instance.DebugOnlyGetState() : null;
             if (combat != null) Hooks.Hook.BeforePotionUsed(owner.RunState, combat, this, target);
             onUse(owner, target);
-            owner.RemovePotion(this);
+            Discard();
             Target = null;
             if (combat != null) CombatManager.Instance.CheckForCombatEnd();
         }

@@ -147,9 +147,11 @@ public static class Moves
         At(Rewards.Buttons, index, "reward").OnRelease();
     }
 
-    public static void PickRewardCard(int index)
+    // Picks an offered card; null skips the choice, leaving the reward on the screen.
+    public static void PickRewardCard(int? index)
     {
         var screen = NCardRewardSelectionScreen.Current ?? throw new MoveException("no card reward is open");
+        if (index == null) { screen.Close(); return; }
         screen.SelectCard(At(screen.Holders, index, "card"));
     }
 

@@ -18,7 +18,7 @@ public static class Program
           play CARD [TARGET] | end | potion SLOT [TARGET] | discard SLOT
           choose I [J ...]         answer the open card choice (hand, deck or generic)
           win | lose               all enemies die / the player dies
-          reward I | card I | leave          rewards screen (leave = proceed button)
+          reward I | card I|skip | leave     rewards screen (leave = proceed button)
           proceed                  leave the boss's rewards: next act
           option I                 event option
           tool Small|Big | cell X Y          crystal sphere
@@ -131,7 +131,7 @@ public static class Program
                 case "win": Moves.Win(); break;
                 case "lose": Moves.Lose(); break;
                 case "reward": Moves.ClaimReward(Int(1)); break;
-                case "card": Moves.PickRewardCard(Int(1)); break;
+                case "card": Moves.PickRewardCard(words.ElementAtOrDefault(1) == "skip" ? null : Int(1)); break;
                 case "leave": case "proceed": Moves.LeaveRewards(); break;
                 case "option": Moves.ChooseEventOption(Int(1)); break;
                 case "tool": Moves.SetSphereTool(words.ElementAtOrDefault(1) ?? ""); break;

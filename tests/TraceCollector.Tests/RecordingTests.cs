@@ -104,7 +104,7 @@ public class RecordingTests
                 block_010_event {'type':'choose_option','option_index':1,'text_key':'CRYSTAL_SPHERE.LEAVE','is_proceed':true}
                 block_011_map {'type':'select_map_node','col':2,'row':4,'map_node_type':'RestSite'}
                 block_012_rest {'type':'choose_rest_option','index':0,'option_id':'HEAL'}
-                end_run_block 'total_blocks':12
+                end_run_block 'result':'abandoned','total_blocks':12
                 """).Split('\n').Select(l => l.Split(' ', 2)).ToList();
             Assert.Equal(expected.Select(e => e[0] + ".jsonl").Distinct().Order(), Directory.GetFiles(dir).Select(Path.GetFileName).Order());
             foreach (var e in expected)
@@ -179,12 +179,15 @@ public class RecordingTests
     public void SnapshotsKeepPotionSlotsAndRelicFields()
     {
         // Two players, each with a relic that has a counter, a stack count and a saved property;
-        // the local player's potions are [TONIC_FLASK, empty, IRON_FLASK] when the run launches.
+        // the local player is the second, with 7 gold and the potions [TONIC_FLASK, empty,
+        // IRON_FLASK] when the run launches.
         var players = new[] { 1UL, 2UL }.Select(id => Player.CreateForNewRun(ModelDb.Character("Warden")!, UnlockState.all, id)).ToList();
         foreach (var p in players) p.ObtainRelic(new BrassCompass { FightsWon = 2, StackCount = 2 });
-        players[0].AddPotion(new EmberFlask());
-        players[0].AddPotion(new IronFlask());
-        players[0].PotionSlots[1]!.Discard();
+        LocalContext.NetId = 2;
+        players[1].Gold = 7;
+        players[1].AddPotion(new EmberFlask());
+        players[1].AddPotion(new IronFlask());
+        players[1].PotionSlots[1]!.Discard();
         try
         {
             var run = RunState.CreateForNewRun(players, new List<ActModel> { new Overgrowth() }, Array.Empty<ModifierModel>(), GameMode.Standard, 0, "SLOTS");
@@ -209,8 +212,14 @@ public class RecordingTests
                 Assert.Equal(relics, snapshot["player"]!["relics"]!.ToJsonString());
                 Assert.Equal(relics, snapshot["otherPlayers"]![0]!["relics"]!.ToJsonString());
             }
+            EndRun();
+            Assert.Contains(Q("'gold':7,"), File.ReadAllText(Path.Combine(dir, "end_run_block.jsonl")));
         }
-        finally { EndRun(); }
+        finally
+        {
+            EndRun();
+            LocalContext.NetId = null;
+        }
     }
 
     private static string Q(string json) => json.Replace('\'', '"');

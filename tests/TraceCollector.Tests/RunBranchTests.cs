@@ -1,4 +1,9 @@
 using System.Text.Json;
+using MegaCrit.Sts2.Core.Context;
+using MegaCrit.Sts2.Core.Models;
+using MegaCrit.Sts2.Core.Models.Potions;
+using MegaCrit.Sts2.Core.Nodes.Screens;
+using MegaCrit.Sts2.Core.Rewards;
 using MegaCrit.Sts2.Core.Runs;
 using MegaCrit.Sts2.Host;
 using TraceCollector;
@@ -6,7 +11,7 @@ using TraceCollector;
 namespace TraceCollector.Tests;
 
 /// <summary>Branches of run recording (job 6): the crystal sphere, event rewards, the next act,
-/// potions out of combat, the shop, and a repeated run.</summary>
+/// potions out of combat, the shop, reward clicks, and a repeated run.</summary>
 public class RunBranchTests : IDisposable
 {
     private readonly HashSet<string> _traces = Traces();
@@ -88,6 +93,29 @@ public class RunBranchTests : IDisposable
         Assert.NotEqual(first, second);
         Assert.StartsWith(Path.GetFileName(first)[..20], Path.GetFileName(second));
         Assert.True(File.Exists(Path.Combine(first, "end_run_block.jsonl")), "the first run's folder was overwritten");
+    }
+
+    [Fact]
+    public void RewardClicksKeepTheIndicesOfRewardsLeftOnTheScreen()
+    {
+        var me = LocalContext.GetMe(Moves.StartRun("Warden", "RECREW1"))!;
+        var dir = ModHost.RunDir();
+        while (me.AddPotion(new EmberFlask())) { }
+        var (a, b) = (ModelDb.CardPool[..3].Select(make => make()).ToList(), ModelDb.CardPool[2..].Select(make => make()).ToList());
+        NRewardsScreen.ShowScreen(new List<Reward> { new PotionReward(me, new TonicFlask()), new CardReward(me, a), new CardReward(me, b), new GoldReward(me, 10) }, false, null);
+        Moves.ClaimReward(0); // every potion slot is full: the reward stays
+        Moves.ClaimReward(1);
+        Moves.PickRewardCard(null); // skipped: the card reward stays
+        Moves.ClaimReward(2);
+        Moves.PickRewardCard(0);
+        Moves.ClaimReward(2); // the gold, after the picked card reward left the screen
+        Moves.LeaveRewards();
+        Moves.EndRun("abandoned");
+
+        var clicks = Read(Directory.GetFiles(dir, "*_rewards.jsonl").Single()).Where(e => Str(e, "type") is "reward_click" or "select_cards")
+            .Select(e => Str(e, "type") == "select_cards" ? Fields(e, "card_ids", "pile_options") : Fields(e, "index", "reward_type"));
+        Assert.Equal(new[] { "0,PotionReward", "1,CardReward", "2,CardReward",
+            $"[\"{b[0].Id.Entry}\"],{JsonSerializer.Serialize(b.Select(c => c.Id.Entry))}", "2,GoldReward" }, clicks);
     }
 
     private static void WinAndLeave()
