@@ -133,8 +133,16 @@ public static class AutoUpdater
             }
             catch { /* the write might still succeed if the file isn't locked */ }
 
-            // Write new DLL.
-            await File.WriteAllBytesAsync(dllPath, dllBytes);
+            // Write new DLL; if that fails, the original is moved back so the mod still loads.
+            try
+            {
+                await File.WriteAllBytesAsync(dllPath, dllBytes);
+            }
+            catch
+            {
+                try { File.Move(oldPath, dllPath, true); } catch { }
+                throw;
+            }
 
             // Download new manifest from server.
             try

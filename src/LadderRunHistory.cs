@@ -96,11 +96,12 @@ public static class LadderRunHistory
         lock (_lock)
         {
             var index = LoadIndex();
-            // Codes match case-insensitively, so re-recording a ladder code replaces its earlier
-            // entry; an entry sharing the same history file name is also dropped, keeping one
-            // entry per .run file.
+            // Codes match case-insensitively, so re-recording a ladder code replaces the same
+            // account's earlier entry; an entry sharing the same history file name is also
+            // dropped, keeping one entry per .run file.
             index.Entries.RemoveAll(e =>
-                string.Equals(e.Code, entry.Code, StringComparison.OrdinalIgnoreCase) ||
+                (string.Equals(e.Code, entry.Code, StringComparison.OrdinalIgnoreCase) &&
+                 string.Equals(e.SteamId, entry.SteamId, StringComparison.OrdinalIgnoreCase)) ||
                 (!string.IsNullOrEmpty(entry.HistoryFileName) &&
                  string.Equals(e.HistoryFileName, entry.HistoryFileName, StringComparison.OrdinalIgnoreCase)));
             index.Entries.Add(entry);

@@ -11,7 +11,9 @@ namespace TraceCollector;
 
 public static class TraceUploader
 {
-    public static bool IsUploading { get; private set; }
+    // True while any upload task runs; overlapping uploads are counted.
+    public static bool IsUploading => Volatile.Read(ref _activeUploads) > 0;
+    private static int _activeUploads;
 
     /// <summary>
     /// Returns at once; reading, posting and the update check all run on a thread-pool task.
@@ -23,7 +25,7 @@ public static class TraceUploader
         if (!File.Exists(filePath)) return;
         // Set before the task starts, so a caller polling IsUploading right after this call sees
         // true.
-        IsUploading = true;
+        Interlocked.Increment(ref _activeUploads);
         // The task is not awaited or stored, so callers cannot observe its result and must rely on
         // IsUploading.
         _ = Task.Run(async () =>
@@ -45,8 +47,8 @@ public static class TraceUploader
                 if (AutoUpdater.UpdateAvailable)
                     await AutoUpdater.ApplyUpdateAsync();
             }
-            catch { }
-            finally { IsUploading = false; }
+            catch (Exception ex) { ModEntry.Log($"Upload error: {ex.Message}"); }
+            finally { Interlocked.Decrement(ref _activeUploads); }
         });
     }
 
