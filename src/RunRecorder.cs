@@ -369,8 +369,7 @@ public static class RunRecorder
         writer.Flush(); writer.Close();
         _endRunWritten = true;
         _endRunBlockPath = path;
-        Action<string> log = RecordingConfig.Log;
-        log($"[RunRecorder] Run ended: {result} floor={runState?.TotalFloor} blocks={_blockIndex}");
+        RecordingConfig.Log($"[RunRecorder] Run ended: {result} floor={runState?.TotalFloor} blocks={_blockIndex}");
         return path;
     }
 
@@ -721,7 +720,7 @@ public static class RunRecorder
             if (treasureDoNormalRewards != null)
             {
                 var prefix = typeof(RunRecorder).GetMethod(nameof(OnTreasureOpen), BindingFlags.Public | BindingFlags.Static);
-                harmony.Patch((MethodBase)treasureDoNormalRewards, prefix: new HarmonyMethod(prefix));
+                harmony.Patch(treasureDoNormalRewards, prefix: new HarmonyMethod(prefix));
                 RecordingConfig.Log("[RunRecorder] Patched TreasureRoom.DoNormalRewards");
             }
         }
@@ -736,7 +735,7 @@ public static class RunRecorder
             if (pickRelic != null)
             {
                 var prefix = typeof(RunRecorder).GetMethod(nameof(OnTreasurePickRelic), BindingFlags.Public | BindingFlags.Static);
-                harmony.Patch((MethodBase)pickRelic, prefix: new HarmonyMethod(prefix));
+                harmony.Patch(pickRelic, prefix: new HarmonyMethod(prefix));
                 RecordingConfig.Log("[RunRecorder] Patched TreasureRoomRelicSynchronizer.PickRelicLocally");
             }
         }

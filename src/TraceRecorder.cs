@@ -144,7 +144,7 @@ public static class TraceRecorder
                 BindingFlags.Instance | BindingFlags.NonPublic);
             combatState = stateField?.GetValue(cm) as MegaCrit.Sts2.Core.Combat.CombatState;
             if (combatState != null)
-                player = LocalContext.GetMe(combatState) as Player;
+                player = LocalContext.GetMe(combatState);
         }
         catch { }
 
@@ -152,8 +152,7 @@ public static class TraceRecorder
         var header = BuildHeader(state, player, combatState);
 
         // Write combat init state
-        var initWrapper = new { init = state };
-        string initLine = JsonSerializer.Serialize(initWrapper, SnapshotSerializer.Compact);
+        string initLine = JsonSerializer.Serialize(new { init = state }, SnapshotSerializer.Compact);
 
         _traceWriter.WriteLine("{}"); // Placeholder for header — overwrite with real one
         _traceWriter.WriteLine(initLine);
@@ -639,11 +638,11 @@ public static class TraceRecorder
                     FinalMaxHp = player?.Creature.MaxHp,
                     FinalGold = player?.Gold,
                     FinalPotions = player?.PotionSlots?.Where(p => p != null).Select(p => p.Id.Entry).ToList(),
-                    FinalRelics = player?.Relics?.Select((Func<MegaCrit.Sts2.Core.Models.RelicModel, FinalRelicSnapshot>)(r => new FinalRelicSnapshot
+                    FinalRelics = player?.Relics?.Select(r => new FinalRelicSnapshot
                     {
                         Id = r.Id.Entry,
                         Counter = r.DisplayAmount
-                    })).ToList()
+                    }).ToList()
                 });
 
                 CloseFight();
