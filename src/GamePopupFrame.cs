@@ -37,15 +37,15 @@ public partial class GamePopupFrame : MarginContainer
     public void ConfigureForPage(string page)
     {
         EnsureBuilt();
-        var leftSide = page == "main" || page == "ladder";
-        var smallTableStat = page == "matches" || page == "leaderboard";
+        var compactPage = page == "main" || page == "ladder";
+        var resultPage = page == "matches" || page == "leaderboard";
         if (_contentMargin == null) return;
-        _contentMargin.AddThemeConstantOverride("margin_left", leftSide ? 26 : 24);
-        _contentMargin.AddThemeConstantOverride("margin_top", leftSide ? 66 : smallTableStat ? 46 : 48);
-        _contentMargin.AddThemeConstantOverride("margin_right", leftSide ? 26 : 24);
-        _contentMargin.AddThemeConstantOverride("margin_bottom", smallTableStat ? 16 : 18);
+        _contentMargin.AddThemeConstantOverride("margin_left", compactPage ? 26 : 24);
+        _contentMargin.AddThemeConstantOverride("margin_top", compactPage ? 66 : resultPage ? 46 : 48);
+        _contentMargin.AddThemeConstantOverride("margin_right", compactPage ? 26 : 24);
+        _contentMargin.AddThemeConstantOverride("margin_bottom", resultPage ? 16 : 18);
         if (Content != null)
-            Content.AddThemeConstantOverride("separation", leftSide ? 8 : 10);
+            Content.AddThemeConstantOverride("separation", compactPage ? 8 : 10);
     }
 
     private void EnsureBuilt()

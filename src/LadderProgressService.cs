@@ -461,7 +461,7 @@ namespace TraceCollector
             RecordingConfig.LadderOpponentResult = null;
             RecordingConfig.LadderMatchTimeoutSeconds = 0;
             RecordingConfig.LadderMatchRemainingSeconds = 0;
-            RecordingConfig.LadderNotices = new List<(string text, string severity)>();
+            RecordingConfig.LadderNotices = new List<(string level, string message)>();
         }
 
         private static Player? GetCurrentPlayer()

@@ -82,8 +82,8 @@ public class ModUI
     private bool _queuePolling;
     private volatile bool _ladderStatusChanged = false;
     private bool _ladderSyncInFlight = false;
-    private System.UInt64 _nextLadderSyncAtMs = 0;
-    private System.UInt64 _queueStartedAtMs;
+    private ulong _nextLadderSyncAtMs = 0;
+    private ulong _queueStartedAtMs;
     private Label _searchingLabel;
     private Label _queueTimerLabel;
 
@@ -570,12 +570,12 @@ public class ModUI
 
     private void BuildLadderLandingState()
     {
-        var spacerTop = BeginFormFlow(_pageContainer, 6, 6, 292);
+        var infoFlow = BeginFormFlow(_pageContainer, 6, 6, 292);
         _ladderRatingLabel = new Label();
         _ladderRatingLabel.Text = "Your Rating: ...";
         ApplyGameLabelStyle(_ladderRatingLabel, TEXT, 10);
         _ladderRatingLabel.HorizontalAlignment = HorizontalAlignment.Center;
-        spacerTop.AddChild(_ladderRatingLabel);
+        infoFlow.AddChild(_ladderRatingLabel);
         FetchCurrentLadderRating(_ladderRatingLabel);
 
         if (!string.IsNullOrEmpty(_ladderStatusMessage))
@@ -586,7 +586,7 @@ public class ModUI
                               _ladderStatusMessage.Contains("failed", StringComparison.OrdinalIgnoreCase)
                 ? new Color(1f, 0.35f, 0.35f, 1f)
                 : GREEN;
-            AddCenteredTextTo(spacerTop, _ladderStatusMessage, statusColor, 10);
+            AddCenteredTextTo(infoFlow, _ladderStatusMessage, statusColor, 10);
         }
 
         if (!string.IsNullOrEmpty(_ladderCode))
@@ -596,7 +596,7 @@ public class ModUI
             bannerLabel.Visible = false;
             ApplyGameLabelStyle(bannerLabel, ACCENT, 10);
             bannerLabel.HorizontalAlignment = HorizontalAlignment.Center;
-            spacerTop.AddChild(bannerLabel);
+            infoFlow.AddChild(bannerLabel);
             FetchActiveLadderBanner(_ladderCode, bannerLabel);
         }
 
@@ -681,14 +681,14 @@ public class ModUI
         _searchingLabel.Text = "Searching";
         ApplyGameLabelStyle(_searchingLabel, GREEN, 13);
         _searchingLabel.HorizontalAlignment = HorizontalAlignment.Center;
-        var spacerTop = BeginFormFlow(_pageContainer, 8, 6, 292);
-        spacerTop.AddChild(_searchingLabel);
+        var infoFlow = BeginFormFlow(_pageContainer, 8, 6, 292);
+        infoFlow.AddChild(_searchingLabel);
 
         _queueTimerLabel = new Label();
         _queueTimerLabel.Text = "Time in Queue: 0:00";
         ApplyGameLabelStyle(_queueTimerLabel, TEXT, 11);
         _queueTimerLabel.HorizontalAlignment = HorizontalAlignment.Center;
-        spacerTop.AddChild(_queueTimerLabel);
+        infoFlow.AddChild(_queueTimerLabel);
 
         var footerFlow = BeginFormFlow(_pageContainer, 18, 12, 292);
         var cancelBtn = MakeNavButton("Cancel Search", () => CancelQueueSearch());
@@ -1383,7 +1383,7 @@ public class ModUI
         var outcome = match.GetProperty("outcome").GetString() ?? "unknown";
         var status = match.GetProperty("status").GetString() ?? "unknown";
         // Optional numeric fields default to 0 when absent.
-        var r = match.TryGetProperty("elo_change", out var rEl) ? rEl.GetInt32() : 0;
+        var eloChange = match.TryGetProperty("elo_change", out var eloChangeEl) ? eloChangeEl.GetInt32() : 0;
         var myFloor = match.TryGetProperty("my_floor", out var floorEl) ? floorEl.GetInt32() : 0;
         var myHp = match.TryGetProperty("my_hp", out var hpEl) ? hpEl.GetInt32() : 0;
         var myMaxHp = match.TryGetProperty("my_max_hp", out var maxHpEl) ? maxHpEl.GetInt32() : 0;
@@ -1391,7 +1391,7 @@ public class ModUI
         var myResult = GetOptionalString(match, "my_result");
 
         var headline = new Label();
-        headline.Text = $"{FormatOutcomeLabel(outcome, r)}  vs {opponent}";
+        headline.Text = $"{FormatOutcomeLabel(outcome, eloChange)}  vs {opponent}";
         ApplyGameLabelStyle(headline, TEXT, 10);
         textCol.AddChild(headline);
 
@@ -1413,7 +1413,7 @@ public class ModUI
         // Rating changes are shown only for finished ranked matches; the opponent's change is
         // shown as the exact negative of the player's, e.g. +16 shows "(opp -16)".
         if (rankedMatch && status == "done")
-            secondary.Add($"MMR {FormatRatingDelta(r)}  (opp {FormatRatingDelta(-r)})");
+            secondary.Add($"MMR {FormatRatingDelta(eloChange)}  (opp {FormatRatingDelta(-eloChange)})");
         if (!string.IsNullOrEmpty(myResult))
             secondary.Add(myResult!);
         // Unfinished matches show their raw server status after the other details.
@@ -1610,8 +1610,8 @@ public class ModUI
                 var entryName = entry.GetProperty("name").GetString();
                 if (string.IsNullOrEmpty(entryName))
                 {
-                    var eSid = entry.GetProperty("steam_id").GetString() ?? "";
-                    entryName = eSid.Length > 8 ? eSid.Substring(0, 8) + "..." : eSid;
+                    var entrySteamId = entry.GetProperty("steam_id").GetString() ?? "";
+                    entryName = entrySteamId.Length > 8 ? entrySteamId.Substring(0, 8) + "..." : entrySteamId;
                 }
                 entryName = ShortenName(entryName, 16);
                 var elo = entry.GetProperty("elo").GetInt32();

@@ -849,12 +849,12 @@ public static class RunRecorder
                 indices.AddRange(selectedPromptIndices);
         }
 
-        var info = result.ChoiceType.ToString();
+        var choiceType = result.ChoiceType.ToString();
         object evt = new
         {
             type = "select_cards",
             choice_id = choiceId,
-            choice_type = info,
+            choice_type = choiceType,
             card_ids = ids.ToArray(),
             indices = indices.ToArray(),
             deck_indices = deckIndices.ToArray(),
@@ -877,7 +877,7 @@ public static class RunRecorder
             _rewardActions.Add(evt);
         }
 
-        RecordingConfig.Log($"[RunRecorder] CardSelection: choiceId={choiceId} type={info} " +
+        RecordingConfig.Log($"[RunRecorder] CardSelection: choiceId={choiceId} type={choiceType} " +
             $"indices=[{string.Join(",", indices)}] cards=[{string.Join(",", ids)}]");
         // Combat prompts clear their options after use; other prompts keep them until replaced.
         if (result.ChoiceType == PlayerChoiceType.CombatCardSelection)

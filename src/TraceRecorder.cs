@@ -72,7 +72,7 @@ public static class TraceRecorder
         // from sharing a file name.
         int suffix = System.Random.Shared.Next(1000, 9999);
         _currentTracePath = Path.Combine(RecordingConfig.TraceDir,
-            $"{_getSteamId()}__fight_{DateTime.Now:yyyyMMdd_HHmmss}_{_fightCount:D2}_{suffix}.jsonl");
+            $"{GetSteamId()}__fight_{DateTime.Now:yyyyMMdd_HHmmss}_{_fightCount:D2}_{suffix}.jsonl");
 
         _traceWriter = new StreamWriter(_currentTracePath, false);
 
@@ -126,7 +126,7 @@ public static class TraceRecorder
         Directory.CreateDirectory(RecordingConfig.TraceDir);
         int suffix = System.Random.Shared.Next(1000, 9999);
         string filename =
-            $"{_getSteamId()}__fight_{DateTime.Now:yyyyMMdd_HHmmss}_{_fightCount:D2}_{suffix}.jsonl";
+            $"{GetSteamId()}__fight_{DateTime.Now:yyyyMMdd_HHmmss}_{_fightCount:D2}_{suffix}.jsonl";
         _currentTracePath = Path.Combine(RecordingConfig.TraceDir, filename);
 
         _traceWriter = new StreamWriter(_currentTracePath, false);
@@ -737,7 +737,7 @@ public static class TraceRecorder
 
     // ── Helpers & Status ─────────────────────────────────────
 
-    private static string _getSteamId()
+    private static string GetSteamId()
     {
         return RecordingConfig.GetSteamId();
     }
