@@ -1879,7 +1879,9 @@ public class ModUI
     private static string FormatGameVersionLabel()
     {
         var current = string.IsNullOrWhiteSpace(ModEntry.CurrentGameVersion) ? "unknown" : ModEntry.CurrentGameVersion;
-        var supported = ModEntry.IsSupportedGameVersion ? "supported (v0.103.2)" : "unsupported, expected v0.103.2";
+        var supported = ModEntry.IsSupportedGameVersion
+            ? $"supported ({GameVersionSupport.SupportedGameVersion})"
+            : $"unsupported, expected {GameVersionSupport.SupportedGameVersion}";
         return $"{current} — {supported}";
     }
 
