@@ -117,7 +117,7 @@ public sealed class GameTabButton
     private static StyleBoxFlat BuildStyle(Color bg, Color border)
     {
         // 1px border, 8px rounded corners on all sides.
-        var sb = new StyleBoxFlat
+        return new StyleBoxFlat
         {
             BgColor = bg,
             BorderColor = border,
@@ -132,7 +132,6 @@ public sealed class GameTabButton
             ShadowSize = 4,
             ShadowOffset = new Vector2(0f, 2f)
         };
-        return sb;
     }
 
     private static int ResolveFontSize(string text)

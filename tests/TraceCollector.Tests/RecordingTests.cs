@@ -17,7 +17,7 @@ using MegaCrit.Sts2.Host;
 
 namespace TraceCollector.Tests;
 
-/// <summary>Jobs 5, 6 and 20: fight traces, run blocks and the combat summary in the log.</summary>
+/// <summary>Fight traces, run blocks and the combat summary in the log.</summary>
 public class RecordingTests
 {
     public RecordingTests() => ModHost.Start();

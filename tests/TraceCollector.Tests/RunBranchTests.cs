@@ -10,7 +10,7 @@ using TraceCollector;
 
 namespace TraceCollector.Tests;
 
-/// <summary>Branches of run recording (job 6): the crystal sphere, event rewards, the next act,
+/// <summary>Branches of run recording: the crystal sphere, event rewards, the next act,
 /// potions out of combat, the shop, reward clicks, and a repeated run.</summary>
 public class RunBranchTests : IDisposable
 {
